@@ -1,0 +1,191 @@
+using MMLibD;
+using MMLibL;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+
+namespace ObbeVel
+{
+    /// <summary>
+    /// Upserts SetupAutomationEdit in the given database from the rows the web service returns.
+    /// </summary>
+    class UpgradeSetupAutomationEdit
+    {
+        private string showMessage = "";
+
+        private const string
+            myName = "UpgradeSetupAutomationEdit",
+            myTable = "SetupAutomationEdit";
+
+        /// <summary>
+        /// Returns false on bad JSON, a reported exception or an unsuccessful call, and writes no
+        /// rows in any of those cases.
+        /// </summary>
+        internal bool Driver(string databaseName, string webResponse, out string message)
+        {
+            UpgradeSetupAutomationEditReturnModel returnObject =
+                new UpgradeSetupAutomationEditReturnModel();
+            try
+            {
+                returnObject =
+                    JsonConvert.DeserializeObject<UpgradeSetupAutomationEditReturnModel>(webResponse);
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+                return false;
+            }
+
+            // Any non-empty service message is logged, even when the call succeeded.
+            if (returnObject.CommonSession.Message != "")
+            {
+                LogToFile.LogActivity(returnObject.CommonSession.Message);
+            }
+
+            if (returnObject.CommonSession.ExceptionInd)
+            {
+                message = returnObject.CommonSession.Message;
+                return false;
+            }
+
+            if (returnObject.CommonSession.CallSuccessInd == false)
+            {
+                message = returnObject.CommonSession.Message;
+                return false;
+            }
+
+            return Upgrade(databaseName, returnObject.RowsList, out message);
+        }
+
+        /// <summary>
+        /// All rows go through one transaction, so a single failure rolls back every earlier row.
+        /// </summary>
+        private bool Upgrade(string databaseName,
+            List<SetupAutomationEditModel> model, out string message)
+        {
+            message = "";
+            // The database name is placed inside brackets and cannot be a parameter; the row
+            // values are passed as parameters.
+            string strSqlAdd =
+                "INSERT INTO [" + databaseName + "].[dbo].[SetupAutomationEdit] " +
+                "( [AutomationEditId], [EditName], [EditKeyword], [Description], [TaskType], [SortSeq], [DisabledInd], [CreateId], [CreateDate], [UpdateId], [UpdateDate] ) " +
+                "VALUES ( @AutomationEditId, @EditName, @EditKeyword, @Description, @TaskType, @SortSeq, @DisabledInd, @CreateId, @CreateDate, @UpdateId, @UpdateDate ); ";
+            string strSqlUpd =
+                "UPDATE [" + databaseName + "].[dbo].[SetupAutomationEdit] " +
+                "SET [EditName] = @EditName, " +
+                    "[EditKeyword] = @EditKeyword, " +
+                    "[Description] = @Description, " +
+                    "[TaskType] = @TaskType, " +
+                    "[SortSeq] = @SortSeq, " +
+                    "[DisabledInd] = @DisabledInd, " +
+                    "[CreateId] = @CreateId, " +
+                    "[CreateDate] = @CreateDate, " +
+                    "[UpdateId] = @UpdateId, " +
+                    "[UpdateDate] = @UpdateDate " +
+                "WHERE [AutomationEditId] = @AutomationEditId " +
+                    "AND ( [EditName] != @EditName    OR [EditKeyword] != @EditKeyword    OR [Description] != @Description    OR [TaskType] != @TaskType    OR [SortSeq] != @SortSeq    OR [DisabledInd] != @DisabledInd ); ";
+
+            using (SqlConnection myConnection = new SqlConnection(Variables.connectionString))
+            {
+                int intUpdCt = 0;
+
+                myConnection.Open();
+
+                SqlCommand myCommand = myConnection.CreateCommand();
+
+                SqlTransaction transaction =
+                    myConnection.BeginTransaction("Upgrade" + databaseName);
+
+                try
+                {
+                    myCommand.Connection = myConnection;
+                    myCommand.Transaction = transaction;
+
+                    for (int i1 = 0; i1 < model.Count; i1++)
+                    {
+                        // Parameters are rebuilt for every row and shared by the count query and
+                        // by the insert or update that follows it.
+                        myCommand.Parameters.Clear();
+                        myCommand.Parameters.AddWithValue(
+                            "@AutomationEditId", model[i1].AutomationEditId);
+                        myCommand.Parameters.AddWithValue(
+                            "@EditName", model[i1].EditName);
+                        myCommand.Parameters.AddWithValue(
+                            "@EditKeyword", model[i1].EditKeyword);
+                        myCommand.Parameters.AddWithValue(
+                            "@Description", model[i1].Description);
+                        myCommand.Parameters.AddWithValue(
+                            "@TaskType", model[i1].TaskType);
+                        myCommand.Parameters.AddWithValue(
+                            "@SortSeq", model[i1].SortSeq);
+                        myCommand.Parameters.AddWithValue(
+                            "@DisabledInd", model[i1].DisabledInd);
+                        myCommand.Parameters.AddWithValue(
+                            "@CreateId", model[i1].CreateId);
+                        myCommand.Parameters.AddWithValue(
+                            "@CreateDate", model[i1].CreateDate);
+                        myCommand.Parameters.AddWithValue(
+                            "@UpdateId", model[i1].UpdateId);
+                        myCommand.Parameters.AddWithValue(
+                            "@UpdateDate", model[i1].UpdateDate);
+
+                        int intCtRow = 0;
+                        myCommand.CommandText =
+                            "SELECT COUNT(1) " +
+                            "FROM [" + databaseName + "].[dbo].[SetupAutomationEdit] " +
+                            "WHERE [AutomationEditId] = @AutomationEditId; ";
+                        SqlDataReader myReader1 = myCommand.ExecuteReader();
+                        while (myReader1.Read())
+                        {
+                            intCtRow = myReader1.GetInt32(0);
+                        }
+                        myReader1.Close();
+
+                        // A count of zero means insert; otherwise the row is updated in place
+                        // under the same id.
+                        if (intCtRow == 0)
+                        {
+                            myCommand.CommandText = strSqlAdd;
+                        }
+                        else
+                        {
+                            myCommand.CommandText = strSqlUpd;
+                        }
+
+                        // An unchanged row adds 0 here, so intUpdCt counts only inserts and real
+                        // changes.
+                        intUpdCt += myCommand.ExecuteNonQuery();
+                    }
+
+                    myCommand.CommandText =
+                        "SELECT COUNT(1) " +
+                        "FROM [" + databaseName + "].[dbo].[SetupAutomationEdit]; ";
+                    SqlDataReader myReader2 = myCommand.ExecuteReader();
+                    while (myReader2.Read())
+                    {
+                        int intRowCt = myReader2.GetInt32(0);
+                    }
+                    myReader2.Close();
+
+                    transaction.Commit();
+                    myConnection.Close();
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    message = ex.Message;
+                    try
+                    {
+                        transaction.Rollback();
+                    }
+                    catch (Exception ex2)
+                    {
+                        message += ", Rollback error: " + ex2.Message;
+                    }
+                    return false;
+                }
+            }
+        }
+    }
+}
