@@ -189,7 +189,7 @@ namespace ObbeVel
 
         #region Event Handlers 
 
-        private void ContentRendered(object sender, EventArgs e)
+        private void Window_ContentRendered(object sender, EventArgs e)
         {
             // The whole configuration runs here on the UI thread after the first render. AddToLog
             // and SetWait call DoEvents to keep the window repainting.

@@ -1,4 +1,3 @@
-using MMLib.SQL;
 using Newtonsoft.Json;
 using System;
 using System.Windows;
