@@ -109,7 +109,6 @@ namespace Stubs
         private const byte SqlBatch = 0x01, Rpc = 0x03, TabularResult = 0x04, Attention = 0x06,
             TransactionManager = 0x0E, Login7 = 0x10, PreLogin = 0x12;
         private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
-        private static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static long nextTransaction = 0;
 
         private readonly TcpClient client;
@@ -299,7 +298,7 @@ namespace Stubs
             }
 
             reply.EnvChange(1, w => { w.BVarChar("master"); w.BVarChar("master"); });
-            reply.EnvChange(7, w => { w.Byte((byte)collation.Length); w.Bytes(collation); w.Byte(0); });
+            reply.EnvChange(7, w => { w.Byte((byte)TdsValue.Collation.Length); w.Bytes(TdsValue.Collation); w.Byte(0); });
             reply.EnvChange(4, w => { w.BVarChar(packetSize.ToString()); w.BVarChar(oldSize); });
             reply.Token(0xAD, w =>
             {

@@ -97,7 +97,10 @@ namespace Stubs
     internal static class TdsValue
     {
         private const byte IntN = 0x26, BitN = 0x68, FloatN = 0x6D, DateTimeN = 0x6F, NVarChar = 0xE7;
-        private static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        /// <summary>
+        /// SQL_Latin1_General_CP1_CI_AS: LCID 0x0409, its flags and sort id.
+        /// </summary>
+        internal static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly DateTime baseDate = new DateTime(1900, 1, 1);
 
         /// <summary>
@@ -209,7 +212,7 @@ namespace Stubs
                 if (types[i] == NVarChar)
                 {
                     writer.UInt16(max[i] ? (ushort)0xFFFF : (ushort)8000);
-                    writer.Bytes(collation);
+                    writer.Bytes(Collation);
                 }
                 else
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -8,18 +9,20 @@ using Xunit;
 namespace MMConfigurator.Tests
 {
     /// <summary>
-    /// Starts the web service and SQL Server stand-ins once for the tests that need them, and
-    /// points the program's service address at the web one.
+    /// Starts the web service stand-in once and points the program's service address at it; a
+    /// test that needs SQL Server starts a fresh stand-in with an empty data folder.
     /// </summary>
     public sealed class StandInFixture : IDisposable
     {
+        /// <summary>
+        /// The form DefaultConfiguration builds, with this machine's loopback address as the server.
+        /// </summary>
         public const string ConnectionString =
             "Data Source=127.0.0.1\\SQLEXPDALRADOR1;Integrated Security=False;User id=sa;Password=SA_PASSWORD_PLACEHOLDER;";
 
         private readonly WebServiceStub web;
-        private readonly SqlServerStub sql;
-
-        public string DataFolder { get; }
+        private SqlServerStub? sql;
+        private string? dataFolder;
 
         public StandInFixture()
         {
@@ -30,16 +33,31 @@ namespace MMConfigurator.Tests
 
             web = new WebServiceStub(webPort);
             MMLibW.Constants.webEndpoint = $"http://127.0.0.1:{webPort}";
+        }
 
-            DataFolder = Directory.CreateTempSubdirectory("mmsql").FullName;
-            sql = new SqlServerStub(DataFolder);
+        public void StartSqlServer()
+        {
+            StopSqlServer();
+            SqlConnection.ClearAllPools();
+            dataFolder = Directory.CreateTempSubdirectory("mmsql").FullName;
+            sql = new SqlServerStub(dataFolder);
+        }
+
+        private void StopSqlServer()
+        {
+            sql?.Dispose();
+            if (dataFolder != null)
+            {
+                SqlConnection.ClearAllPools();
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                Directory.Delete(dataFolder, true);
+            }
         }
 
         public void Dispose()
         {
             web.Dispose();
-            sql.Dispose();
-            Directory.Delete(DataFolder, true);
+            StopSqlServer();
         }
     }
 
