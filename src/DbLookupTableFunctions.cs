@@ -18,7 +18,7 @@ namespace ObbeVel
         {
             message = "";
             WebCall web = new WebCall();
-            string quotedName = (databaseName ?? "").Replace("]", "]]");
+            string quotedName = databaseName.Replace("]", "]]");
 
             using (SqlConnection myConnection = new SqlConnection(Variables.connectionString))
             {

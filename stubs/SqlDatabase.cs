@@ -59,10 +59,13 @@ namespace Stubs
             }
         }
 
+        /// <summary>
+        /// A connection of its own, unpooled, so that no other session inherits its attachments.
+        /// </summary>
         internal SqlDatabase(string dataFolder)
         {
             this.dataFolder = dataFolder;
-            connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(dataFolder, "master.sqlite") }.ToString());
+            connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(dataFolder, "master.sqlite"), Pooling = false }.ToString());
             connection.Open();
         }
 

@@ -143,7 +143,7 @@ namespace Stubs
                         }
 
                         // a pooled connection handed out again: its open transaction ends
-                        if ((status & 0x18) != 0 && transactionId != null)
+                        if ((status & 0x08) != 0 && transactionId != null)
                         {
                             database.Rollback();
                             transactionId = null;

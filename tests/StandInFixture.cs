@@ -38,20 +38,21 @@ namespace MMConfigurator.Tests
         public void StartSqlServer()
         {
             StopSqlServer();
-            SqlConnection.ClearAllPools();
             dataFolder = Directory.CreateTempSubdirectory("mmsql").FullName;
             sql = new SqlServerStub(dataFolder);
         }
 
         private void StopSqlServer()
         {
-            sql?.Dispose();
-            if (dataFolder != null)
+            if (sql == null)
             {
-                SqlConnection.ClearAllPools();
-                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-                Directory.Delete(dataFolder, true);
+                return;
             }
+
+            // pooled connections would go on talking to the stopped stand-in
+            SqlConnection.ClearAllPools();
+            sql.Dispose();
+            Directory.Delete(dataFolder!, true);
         }
 
         public void Dispose()

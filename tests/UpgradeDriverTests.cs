@@ -8,7 +8,6 @@ namespace MMConfigurator.Tests
     /// <summary>
     /// Paths that need no server: replies the upgrade routines refuse, and a service that is not there.
     /// </summary>
-    [Collection("StandIns")]
     public class UpgradeDriverTests
     {
         [Fact]

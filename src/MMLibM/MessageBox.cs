@@ -9,7 +9,7 @@ namespace MMLibM
     {
         public static bool Show(Window owner, string message)
         {
-            return Show(owner, ObbeVel.Constants.applicationName, message, false);
+            return Show(owner, owner.Title, message, false);
         }
 
         /// <summary>
