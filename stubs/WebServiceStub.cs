@@ -51,7 +51,16 @@ namespace Stubs
 
                 using (HttpListenerResponse response = context.Response)
                 {
-                    JObject? reply = Answer(context.Request.Url!.AbsolutePath, context.Request.QueryString["Json"]);
+                    JObject? reply;
+                    try
+                    {
+                        reply = Answer(context.Request.Url!.AbsolutePath, context.Request.QueryString["Json"]);
+                    }
+                    catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is ArgumentException)
+                    {
+                        // a request whose values are not of the expected types
+                        reply = Failure("The request cannot be answered: " + ex.Message);
+                    }
                     if (reply == null)
                     {
                         response.StatusCode = 404;
