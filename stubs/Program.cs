@@ -1,4 +1,5 @@
-// Starts the stand-ins: the company web service and the SQL Server instance, on 127.0.0.1.
+// Starts the stand-ins on this machine: the company web service on localhost and the SQL Server
+// instance on 127.0.0.1.
 //   dotnet run --project stubs -- [--web-port 5080] [--sql-port 0] [--data FOLDER]
 using System;
 using System.IO;
@@ -35,7 +36,7 @@ namespace Stubs
             using (WebServiceStub web = new WebServiceStub(webPort))
             using (SqlServerStub sql = new SqlServerStub(dataFolder, sqlPort))
             {
-                Console.WriteLine($"Web service stand-in: http://127.0.0.1:{webPort}");
+                Console.WriteLine($"Web service stand-in: http://localhost:{webPort}");
                 Console.WriteLine($"SQL Server stand-in: 127.0.0.1\\{SqlServerStub.InstanceName} (TCP port {sql.Port}), data in {dataFolder}");
                 Thread.Sleep(Timeout.Infinite);
             }

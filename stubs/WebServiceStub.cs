@@ -1,4 +1,4 @@
-// Stand-in for the company web service that WebCall calls: a small HTTP server on 127.0.0.1 that
+// Stand-in for the company web service that WebCall calls: a small HTTP server on localhost that
 // answers its routes from ServiceData.json. It is not the real service.
 using System;
 using System.IO;
@@ -25,7 +25,7 @@ namespace Stubs
                 data = JObject.Parse(reader.ReadToEnd());
             }
 
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://localhost:{port}/");
             listener.Start();
             new Thread(Listen) { IsBackground = true, Name = "WebServiceStub" }.Start();
         }

@@ -32,7 +32,7 @@ namespace MMConfigurator.Tests
             probe.Stop();
 
             web = new WebServiceStub(webPort);
-            MMLibW.Constants.webEndpoint = $"http://127.0.0.1:{webPort}";
+            MMLibW.Constants.webEndpoint = $"http://localhost:{webPort}";
         }
 
         public void StartSqlServer()
