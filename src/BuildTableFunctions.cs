@@ -37,7 +37,8 @@ namespace ObbeVel
                     myCommand.CommandText =
                         "SELECT COUNT(1) " +
                         "FROM [MMMain].[dbo].[UserApplication] " +
-                        "WHERE [ApplicationId] = @ApplicationId; ";
+                        "WHERE [CompanyId] = @CompanyId AND [ApplicationId] = @ApplicationId; ";
+                    myCommand.Parameters.AddWithValue("@CompanyId", MMLibM.Variables.companyId);
                     myCommand.Parameters.AddWithValue("@ApplicationId", Variables.installApplicationId);
                     SqlDataReader myReader1 = myCommand.ExecuteReader();
                     while (myReader1.Read())
@@ -46,8 +47,8 @@ namespace ObbeVel
                     }
                     myReader1.Close();
 
-                    // The application row is added only when none exists for this application id;
-                    // an existing row is left as it is.
+                    // The application row is added only when none exists for this company and
+                    // application id; an existing row is left as it is.
                     if (intCtApplication == 0)
                     {
                         // Hash and Salt start empty, and the company and user ids come from
@@ -63,7 +64,7 @@ namespace ObbeVel
                     }
 
                     // Copies every enabled, non-website program of the application that is not yet
-                    // registered; the NOT IN filter makes a rerun add only new programs.
+                    // registered for the company; the NOT IN filter makes a rerun add only new programs.
                     myCommand.CommandText =
                         "INSERT INTO [MMMain].[dbo].[UserApplicationExecutable] ([CompanyId], [ApplicationId], [ExecutableId], [Hash], [Salt], [DisabledInd], [CreateId], [CreateDate], [UpdateId], [UpdateDate]) " +
                             "SELECT @CompanyId, [ApplicationId], [ExecutableId], '', '', [DisabledInd], @UpdateId, GETUTCDATE(), @UpdateId, GETUTCDATE() " +
@@ -74,7 +75,7 @@ namespace ObbeVel
                                     "AND [ExecutableId] NOT IN " +
                                         "( SELECT [ExecutableId] " +
                                             "FROM [MMMain].[dbo].[UserApplicationExecutable] " +
-                                            "WHERE [ApplicationId] = @ApplicationId ) " +
+                                            "WHERE [CompanyId] = @CompanyId AND [ApplicationId] = @ApplicationId ) " +
                                 "ORDER BY [ApplicationId], [ExecutableId]; ";
                     // The parameters from the count query are cleared first, because adding the
                     // same names again would throw.

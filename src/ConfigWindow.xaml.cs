@@ -696,7 +696,8 @@ namespace ObbeVel
             }
 
             Variables.databaseUserId = "sa";
-            Variables.databasePassword = "SA_PASSWORD_PLACEHOLDER";
+            // the setting MM_SA_PASSWORD, else the default
+            Variables.databasePassword = Environment.GetEnvironmentVariable("MM_SA_PASSWORD") ?? "SA_PASSWORD_PLACEHOLDER";
             // This uses SQL Server authentication against the named instance on databaseServer,
             // which is set to the machine name in ContentRendered. On a machine named WS01, Data
             // Source becomes "WS01\" followed by the instance name.
@@ -873,6 +874,7 @@ namespace ObbeVel
                 Variables.configurationFailed = true;
                 this.AddErrorToLog(ex.Message);
             }
+            process.Dispose();
 
             // The window is restored whether or not the install threw.
             this.WindowState = WindowState.Normal;
@@ -1057,7 +1059,8 @@ namespace ObbeVel
             }
             if (!exists)
             {
-                if (!user.CreateUser("dalrador1", "USER_PASSWORD_PLACEHOLDER", out msg))
+                // the setting MM_PRIMARY_PASSWORD, else the default
+                if (!user.CreateUser("dalrador1", Environment.GetEnvironmentVariable("MM_PRIMARY_PASSWORD") ?? "USER_PASSWORD_PLACEHOLDER", out msg))
                 {
                     Variables.configurationFailed = true;
                     this.AddToLog("Database user upgrade failed", true);

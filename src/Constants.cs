@@ -59,9 +59,10 @@ namespace ObbeVel
         //  streamlined connection string creation, since a password is always specified.
         public const string primaryUserId =   "dalrador1";
         /// <summary>
-        /// Together with primaryUserId, this lets a connection string always carry credentials.
+        /// Together with primaryUserId, this lets a connection string always carry credentials:
+        /// the setting MM_PRIMARY_PASSWORD, else the default.
         /// </summary>
-        public const string primaryPassword = "<password>";
+        public static string primaryPassword = Environment.GetEnvironmentVariable("MM_PRIMARY_PASSWORD") ?? "<password>";
 
         //applications keywords match the 'Applications' table keyword that describe the possible applications discussed within
         //the DalraDor  installation process

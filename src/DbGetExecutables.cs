@@ -10,7 +10,7 @@ namespace ObbeVel
     {
         /// <summary>
         /// Fills Variables.installExecutableId and installExecutableKeyword with the enabled
-        /// programs of Variables.installApplicationId in UserApplicationExecutable.
+        /// programs of Variables.installApplicationId in UserApplicationExecutable for the company.
         /// </summary>
         internal bool Select(out string message)
         {
@@ -31,9 +31,11 @@ namespace ObbeVel
                             "INNER JOIN [MMMain].[dbo].[RefApplicationExecutable] [RAE] " +
                                 "ON [RAE].[ApplicationId] = [UAE].[ApplicationId] " +
                                 "AND [RAE].[ExecutableId] = [UAE].[ExecutableId] " +
-                        "WHERE [UAE].[ApplicationId] = @ApplicationId " +
+                        "WHERE [UAE].[CompanyId] = @CompanyId " +
+                            "AND [UAE].[ApplicationId] = @ApplicationId " +
                             "AND [UAE].[DisabledInd] = 0 " +
                         "ORDER BY [UAE].[ExecutableId]; ";
+                    myCommand.Parameters.AddWithValue("@CompanyId", MMLibM.Variables.companyId);
                     myCommand.Parameters.AddWithValue("@ApplicationId", Variables.installApplicationId);
                     SqlDataReader myReader1 = myCommand.ExecuteReader();
                     while (myReader1.Read())

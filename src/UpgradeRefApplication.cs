@@ -35,6 +35,12 @@ namespace ObbeVel
                 return false;
             }
 
+            if (returnObject == null)
+            {
+                message = "The web service reply holds no data";
+                return false;
+            }
+
             // Any non-empty service message is logged, even when the call succeeded.
             if (returnObject.CommonSession.Message != "")
             {
@@ -114,15 +120,15 @@ namespace ObbeVel
                                 myCommand.Parameters.AddWithValue(
                                     "@ApplicationId", model[i1].ApplicationId);
                                 myCommand.Parameters.AddWithValue(
-                                    "@ApplicationName", model[i1].ApplicationName);
+                                    "@ApplicationName", (object)model[i1].ApplicationName ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@ApplicationKeyword", model[i1].ApplicationKeyword);
+                                    "@ApplicationKeyword", (object)model[i1].ApplicationKeyword ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@Description", model[i1].Description);
+                                    "@Description", (object)model[i1].Description ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@Hash", model[i1].Hash);
+                                    "@Hash", (object)model[i1].Hash ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@Salt", model[i1].Salt);
+                                    "@Salt", (object)model[i1].Salt ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
                                     "@DisabledInd", model[i1].DisabledInd);
                                 myCommand.Parameters.AddWithValue(

@@ -36,6 +36,12 @@ namespace ObbeVel
                 return false;
             }
 
+            if (returnObject == null)
+            {
+                message = "The web service reply holds no data";
+                return false;
+            }
+
             // Any non-empty service message is logged, even when the call succeeded.
             if (returnObject.CommonSession.Message != "")
             {
@@ -123,15 +129,15 @@ namespace ObbeVel
                                 myCommand.Parameters.AddWithValue(
                                     "@ExecutableId", model[i1].ExecutableId);
                                 myCommand.Parameters.AddWithValue(
-                                    "@ExecutableName", model[i1].ExecutableName);
+                                    "@ExecutableName", (object)model[i1].ExecutableName ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@ShortName", model[i1].ShortName);
+                                    "@ShortName", (object)model[i1].ShortName ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@ExecutableKeyword", model[i1].ExecutableKeyword);
+                                    "@ExecutableKeyword", (object)model[i1].ExecutableKeyword ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@Description", model[i1].Description);
+                                    "@Description", (object)model[i1].Description ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@FileOrURL", model[i1].FileOrURL);
+                                    "@FileOrURL", (object)model[i1].FileOrURL ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
                                     "@WebsiteInd", model[i1].WebsiteInd);
                                 myCommand.Parameters.AddWithValue(
@@ -139,9 +145,9 @@ namespace ObbeVel
                                 myCommand.Parameters.AddWithValue(
                                     "@AssistAvailInd", model[i1].AssistAvailInd);
                                 myCommand.Parameters.AddWithValue(
-                                    "@Hash", model[i1].Hash);
+                                    "@Hash", (object)model[i1].Hash ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
-                                    "@Salt", model[i1].Salt);
+                                    "@Salt", (object)model[i1].Salt ?? DBNull.Value);
                                 myCommand.Parameters.AddWithValue(
                                     "@DisabledInd", model[i1].DisabledInd);
                                 myCommand.Parameters.AddWithValue(

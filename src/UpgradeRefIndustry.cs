@@ -37,6 +37,12 @@ namespace ObbeVel
                 return false;
             }
 
+            if (returnObject == null)
+            {
+                message = "The web service reply holds no data";
+                return false;
+            }
+
             // Any non-empty service message is logged, even when the call succeeded.
             if (returnObject.CommonSession.Message != "")
             {
@@ -105,9 +111,9 @@ namespace ObbeVel
                         myCommand.Parameters.AddWithValue(
                             "@IndustryId", model[i1].IndustryId);
                         myCommand.Parameters.AddWithValue(
-                            "@IndustryName", model[i1].IndustryName);
+                            "@IndustryName", (object)model[i1].IndustryName ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
-                            "@IndustryKeyword", model[i1].IndustryKeyword);
+                            "@IndustryKeyword", (object)model[i1].IndustryKeyword ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
                             "@DisabledInd", model[i1].DisabledInd);
                         myCommand.Parameters.AddWithValue(

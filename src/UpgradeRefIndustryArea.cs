@@ -28,13 +28,19 @@ namespace ObbeVel
             //convert string to model
             try
             {
-                // A reply of "null" or empty text deserializes to null rather than throwing, so
-                // the CommonSession access below would then throw outside this try.
+                // A reply of "null" or empty text deserializes to null rather than throwing, and
+                // is refused below.
                 model = JsonConvert.DeserializeObject<UpgradeRefIndustryAreaReturnModel>(webResponse);
             }
             catch (Exception ex)
             {
                 message = ex.Message;
+                return false;
+            }
+
+            if (model == null)
+            {
+                message = "The web service reply holds no data";
                 return false;
             }
 
@@ -116,8 +122,8 @@ namespace ObbeVel
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@IndustryId", model[ix].IndustryId);
                         cmd.Parameters.AddWithValue("@IndustryAreaId", model[ix].IndustryAreaId);
-                        cmd.Parameters.AddWithValue("@AreaName", model[ix].AreaName);
-                        cmd.Parameters.AddWithValue("@AreaKeyword", model[ix].AreaKeyword);
+                        cmd.Parameters.AddWithValue("@AreaName", (object)model[ix].AreaName ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@AreaKeyword", (object)model[ix].AreaKeyword ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@DisabledInd", model[ix].DisabledInd);
                         cmd.Parameters.AddWithValue("@CreateId", model[ix].CreateId);
                         cmd.Parameters.AddWithValue("@CreateDate", model[ix].CreateDate);

@@ -28,13 +28,19 @@ namespace ObbeVel
             //convert string to model
             try
             {
-                // A null result from an empty or "null" reply is not caught here and would fail on
-                // CommonSession below.
+                // A null result from an empty or "null" reply is not caught here; it is refused
+                // below.
                 model = JsonConvert.DeserializeObject<UpgradeRefPreferenceDataTypeReturnModel>(webResponse);
             }
             catch (Exception ex)
             {
                 message = ex.Message;
+                return false;
+            }
+
+            if (model == null)
+            {
+                message = "The web service reply holds no data";
                 return false;
             }
 
@@ -113,10 +119,10 @@ namespace ObbeVel
                     {
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@DataTypeId", model[ix].DataTypeId);
-                        cmd.Parameters.AddWithValue("@DataTypeName", model[ix].DataTypeName);
-                        cmd.Parameters.AddWithValue("@ShortName", model[ix].ShortName);
-                        cmd.Parameters.AddWithValue("@Keyword", model[ix].Keyword);
-                        cmd.Parameters.AddWithValue("@Description", model[ix].Description);
+                        cmd.Parameters.AddWithValue("@DataTypeName", (object)model[ix].DataTypeName ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@ShortName", (object)model[ix].ShortName ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Keyword", (object)model[ix].Keyword ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Description", (object)model[ix].Description ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@SortSeq", model[ix].SortSeq);
                         cmd.Parameters.AddWithValue("@DisabledInd", model[ix].DisabledInd);
                         cmd.Parameters.AddWithValue("@CreateId", model[ix].CreateId);

@@ -28,13 +28,19 @@ namespace ObbeVel
             //convert string to model
             try
             {
-                // A null model from an empty or "null" reply is not caught here and would throw at
-                // the CommonSession check.
+                // A null model from an empty or "null" reply is not caught here; it is refused
+                // below.
                 model = JsonConvert.DeserializeObject<UpgradeRefPreferenceSubjectReturnModel>(webResponse);
             }
             catch (Exception ex)
             {
                 message = ex.Message;
+                return false;
+            }
+
+            if (model == null)
+            {
+                message = "The web service reply holds no data";
                 return false;
             }
 
@@ -110,9 +116,9 @@ namespace ObbeVel
                     {
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@PreferenceSubjectId", model[ix].PreferenceSubjectId);
-                        cmd.Parameters.AddWithValue("@SubjectName", model[ix].SubjectName);
-                        cmd.Parameters.AddWithValue("@ShortName", model[ix].ShortName);
-                        cmd.Parameters.AddWithValue("@Keyword", model[ix].Keyword);
+                        cmd.Parameters.AddWithValue("@SubjectName", (object)model[ix].SubjectName ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@ShortName", (object)model[ix].ShortName ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Keyword", (object)model[ix].Keyword ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@SortSeq", model[ix].SortSeq);
                         cmd.Parameters.AddWithValue("@DisabledInd", model[ix].DisabledInd);
                         cmd.Parameters.AddWithValue("@CreateId", model[ix].CreateId);

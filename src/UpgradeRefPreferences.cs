@@ -28,13 +28,19 @@ namespace ObbeVel
             //convert string to model
             try
             {
-                // An empty or "null" reply yields a null model without an exception, which would
-                // then fail on CommonSession below.
+                // An empty or "null" reply yields a null model without an exception, which is
+                // refused below.
                 model = JsonConvert.DeserializeObject<UpgradeRefPreferencesReturnModel>(webResponse);
             }
             catch (Exception ex)
             {
                 message = ex.Message;
+                return false;
+            }
+
+            if (model == null)
+            {
+                message = "The web service reply holds no data";
                 return false;
             }
 
@@ -152,14 +158,14 @@ namespace ObbeVel
                             cmd.Parameters.AddWithValue("@PreferenceSubjectId", model[ix].PreferenceSubjectId);
                             cmd.Parameters.AddWithValue("@PreferenceSubjectId2", model[ix].PreferenceSubjectId2);
                             cmd.Parameters.AddWithValue("@PreferenceSubjectId3", model[ix].PreferenceSubjectId3);
-                            cmd.Parameters.AddWithValue("@Keyword", model[ix].Keyword);
-                            cmd.Parameters.AddWithValue("@PreferenceName", model[ix].PreferenceName);
-                            cmd.Parameters.AddWithValue("@ShortName", model[ix].ShortName);
-                            cmd.Parameters.AddWithValue("@Description", model[ix].Description);
+                            cmd.Parameters.AddWithValue("@Keyword", (object)model[ix].Keyword ?? DBNull.Value);
+                            cmd.Parameters.AddWithValue("@PreferenceName", (object)model[ix].PreferenceName ?? DBNull.Value);
+                            cmd.Parameters.AddWithValue("@ShortName", (object)model[ix].ShortName ?? DBNull.Value);
+                            cmd.Parameters.AddWithValue("@Description", (object)model[ix].Description ?? DBNull.Value);
                             cmd.Parameters.AddWithValue("@SortSeq", model[ix].SortSeq);
                             cmd.Parameters.AddWithValue("@SystemOnlyInd", model[ix].SystemOnlyInd);
                             cmd.Parameters.AddWithValue("@DataTypeId", model[ix].DataTypeId);
-                            cmd.Parameters.AddWithValue("@Value", model[ix].Value);
+                            cmd.Parameters.AddWithValue("@Value", (object)model[ix].Value ?? DBNull.Value);
                             cmd.Parameters.AddWithValue("@DisabledInd", model[ix].DisabledInd);
                             cmd.Parameters.AddWithValue("@CreateId", model[ix].CreateId);
                             cmd.Parameters.AddWithValue("@CreateDate", model[ix].CreateDate);

@@ -28,13 +28,19 @@ namespace ObbeVel
             //convert string to model
             try
             {
-                // An empty or "null" reply gives a null model with no exception, and the
-                // CommonSession check would then throw.
+                // An empty or "null" reply gives a null model with no exception, and is refused
+                // below.
                 model = JsonConvert.DeserializeObject<UpgradeRefTopicReturnModel>(webResponse);
             }
             catch (Exception ex)
             {
                 message = ex.Message;
+                return false;
+            }
+
+            if (model == null)
+            {
+                message = "The web service reply holds no data";
                 return false;
             }
 
@@ -109,8 +115,8 @@ namespace ObbeVel
                     {
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@TopicId", model[ix].TopicId);
-                        cmd.Parameters.AddWithValue("@TopicName", model[ix].TopicName);
-                        cmd.Parameters.AddWithValue("@TopicKeyword", model[ix].TopicKeyword);
+                        cmd.Parameters.AddWithValue("@TopicName", (object)model[ix].TopicName ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@TopicKeyword", (object)model[ix].TopicKeyword ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@DisabledInd", model[ix].DisabledInd);
                         cmd.Parameters.AddWithValue("@CreateId", model[ix].CreateId);
                         cmd.Parameters.AddWithValue("@CreateDate", model[ix].CreateDate);

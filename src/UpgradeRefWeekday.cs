@@ -28,13 +28,19 @@ namespace ObbeVel
             //convert string to model
             try
             {
-                // A null model from an empty or "null" reply is not caught here and would throw on
-                // CommonSession.
+                // A null model from an empty or "null" reply is not caught here; it is refused
+                // below.
                 model = JsonConvert.DeserializeObject<UpgradeRefWeekdayReturnModel>(webResponse);
             }
             catch (Exception ex)
             {
                 message = ex.Message;
+                return false;
+            }
+
+            if (model == null)
+            {
+                message = "The web service reply holds no data";
                 return false;
             }
 
@@ -104,8 +110,8 @@ namespace ObbeVel
                     {
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@WeekdayNo", model[ix].WeekdayNo);
-                        cmd.Parameters.AddWithValue("@WeekdayLongName", model[ix].WeekdayLongName);
-                        cmd.Parameters.AddWithValue("@WeekdayShortName", model[ix].WeekdayShortName);
+                        cmd.Parameters.AddWithValue("@WeekdayLongName", (object)model[ix].WeekdayLongName ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@WeekdayShortName", (object)model[ix].WeekdayShortName ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@CreateId", model[ix].CreateId);
                         cmd.Parameters.AddWithValue("@CreateDate", model[ix].CreateDate);
                         cmd.Parameters.AddWithValue("@UpdateId", model[ix].UpdateId);

@@ -37,6 +37,12 @@ namespace ObbeVel
                 return false;
             }
 
+            if (returnObject == null)
+            {
+                message = "The web service reply holds no data";
+                return false;
+            }
+
             // Any non-empty service message is logged, even when the call succeeded.
             if (returnObject.CommonSession.Message != "")
             {
@@ -110,13 +116,13 @@ namespace ObbeVel
                         myCommand.Parameters.AddWithValue(
                             "@AutomationEditId", model[i1].AutomationEditId);
                         myCommand.Parameters.AddWithValue(
-                            "@EditName", model[i1].EditName);
+                            "@EditName", (object)model[i1].EditName ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
-                            "@EditKeyword", model[i1].EditKeyword);
+                            "@EditKeyword", (object)model[i1].EditKeyword ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
-                            "@Description", model[i1].Description);
+                            "@Description", (object)model[i1].Description ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
-                            "@TaskType", model[i1].TaskType);
+                            "@TaskType", (object)model[i1].TaskType ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
                             "@SortSeq", model[i1].SortSeq);
                         myCommand.Parameters.AddWithValue(

@@ -38,6 +38,12 @@ namespace ObbeVel
                 return false;
             }
 
+            if (returnObject == null)
+            {
+                message = "The web service reply holds no data";
+                return false;
+            }
+
             // Any non-empty service message is logged, even when the call succeeded.
             if (returnObject.CommonSession.Message != "")
             {
@@ -110,11 +116,11 @@ namespace ObbeVel
                         myCommand.Parameters.AddWithValue(
                             "@FrequencyId", model[i1].FrequencyId);
                         myCommand.Parameters.AddWithValue(
-                            "@FrequencyName", model[i1].FrequencyName);
+                            "@FrequencyName", (object)model[i1].FrequencyName ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
-                            "@FrequencyKeyword", model[i1].FrequencyKeyword);
+                            "@FrequencyKeyword", (object)model[i1].FrequencyKeyword ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
-                            "@Description", model[i1].Description);
+                            "@Description", (object)model[i1].Description ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue(
                             "@SortSeq", model[i1].SortSeq);
                         myCommand.Parameters.AddWithValue(

@@ -31,10 +31,10 @@ namespace ObbeVel
             {
                 inPacket = JsonConvert.SerializeObject(inModel);
                 WebServiceRestClient client = new WebServiceRestClient();
-                // The JSON travels unescaped in the query string, so characters such as '&', '#'
-                // or '+' in model values change what the server receives, and large models can
+                // The JSON travels escaped in the query string, so characters such as '&', '#'
+                // or '+' in model values reach the server as they are; large models can still
                 // exceed URL length limits.
-                client.endPoint = endPoint + "/Database/" + function + "?Json=" + inPacket;
+                client.endPoint = endPoint + "/Database/" + function + "?Json=" + Uri.EscapeDataString(inPacket);
                 returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
                 // boolReturn true means the client reported an error. An empty body is treated as
                 // a failure as well, because deserializing it would give no model to check.
@@ -118,7 +118,7 @@ namespace ObbeVel
                 WebServiceRestClient client = new WebServiceRestClient();
                 // Same query-string JSON form as DatabaseService, with the same escaping and
                 // length limits.
-                client.endPoint = endPoint + "/Installation?Json=" + inPacket;
+                client.endPoint = endPoint + "/Installation?Json=" + Uri.EscapeDataString(inPacket);
                 returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
                 if (boolReturn || returnPacket == "")
                 {
@@ -162,7 +162,7 @@ namespace ObbeVel
 
                 string inPacket = JsonConvert.SerializeObject(inModel);
                 WebServiceRestClient client = new WebServiceRestClient();
-                client.endPoint = endPoint + "/ApplicationLookup?Json=" + inPacket;
+                client.endPoint = endPoint + "/ApplicationLookup?Json=" + Uri.EscapeDataString(inPacket);
                 string returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
                 if (boolReturn || returnPacket == "")
                 {
@@ -206,7 +206,7 @@ namespace ObbeVel
                 WebServiceRestClient client = new WebServiceRestClient();
                 // Unlike the other routes, this one has a slash before the query string; the
                 // server route must accept that form.
-                client.endPoint = endPoint + "/StartBuild/?Json=" + inPacket;
+                client.endPoint = endPoint + "/StartBuild/?Json=" + Uri.EscapeDataString(inPacket);
                 returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
                 if (boolReturn || returnPacket == "")
                 {

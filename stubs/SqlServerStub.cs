@@ -331,12 +331,18 @@ namespace Stubs
             reader.ReadUInt16();
 
             List<KeyValuePair<string, object?>> parameters = new List<KeyValuePair<string, object?>>();
+            // a value parameter sent with the default flag (0x02) has no value, and sp_executesql
+            // declarations have no defaults, so SQL Server refuses the call
+            string? notSupplied = null;
             try
             {
                 while (reader.BaseStream.Position < reader.BaseStream.Length)
                 {
                     string name = new string(reader.ReadChars(reader.ReadByte()));
-                    reader.ReadByte();
+                    if ((reader.ReadByte() & 0x02) != 0 && parameters.Count >= 2)
+                    {
+                        notSupplied ??= name;
+                    }
                     parameters.Add(new KeyValuePair<string, object?>(name, TdsValue.Read(reader)));
                 }
             }
@@ -350,6 +356,13 @@ namespace Stubs
             if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || parameters.Count == 0)
             {
                 reply.Error($"Could not find stored procedure '{procedure}'.");
+                reply.Done(0xFE, DoneError, 0, 0);
+                return;
+            }
+
+            if (notSupplied != null)
+            {
+                reply.Error($"The parameterized query '({parameters[1].Value})' expects the parameter '{notSupplied}', which was not supplied.");
                 reply.Done(0xFE, DoneError, 0, 0);
                 return;
             }

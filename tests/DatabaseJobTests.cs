@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MMLibD;
 using Newtonsoft.Json.Linq;
 using ObbeVel;
@@ -63,6 +64,13 @@ namespace MMConfigurator.Tests
             Assert.Equal(new[] { "120" }, Query("SELECT [ApplicationId] FROM [MMMain].[dbo].[UserApplication]"));
             Assert.Equal(new[] { "1201", "1204" }, Query("SELECT [ExecutableId] FROM [MMMain].[dbo].[UserApplicationExecutable] ORDER BY [ExecutableId]"));
 
+            // a second company installs the same application
+            MMLibM.Variables.companyId = 2;
+            Assert.True(build.UserApplication(out message), message);
+            Assert.Equal(new[] { "1|120", "2|120" }, Query("SELECT [CompanyId], [ApplicationId] FROM [MMMain].[dbo].[UserApplication] ORDER BY [CompanyId]"));
+            Assert.Equal(new[] { "1|1201", "1|1204", "2|1201", "2|1204" },
+                Query("SELECT [CompanyId], [ExecutableId] FROM [MMMain].[dbo].[UserApplicationExecutable] ORDER BY [CompanyId], [ExecutableId]"));
+
             BuildCreateUserFunctions user = new BuildCreateUserFunctions();
             bool exists;
             Assert.True(user.CheckUser("dalrador1", out exists, out message), message);
@@ -77,6 +85,9 @@ namespace MMConfigurator.Tests
         {
             ConfigureDatabase("MMMain");
             string message;
+            MMLibM.Variables.companyId = 2;
+            Assert.True(new BuildTableFunctions().UserApplication(out message), message);
+            MMLibM.Variables.companyId = 1;
             Assert.True(new BuildTableFunctions().UserApplication(out message), message);
 
             Assert.True(new DbGetExecutables().Select(out message), message);
@@ -98,6 +109,37 @@ namespace MMConfigurator.Tests
             Assert.False(new UpgradeRefTopic().Driver("MMMain", json, out message));
             Assert.Contains("CHECK constraint failed", message);
             Assert.Equal(new[] { "0" }, Query("SELECT COUNT(1) FROM [MMMain].[dbo].[RefTopic]"));
+        }
+
+        public static IEnumerable<object[]> RowsWithNullText => new[]
+        {
+            new object[] { "MMAutomation", "SetupAutomationFrequency", "Description", (UpgradeDriver)new UpgradeSetupAutomationFrequency().Driver },
+            new object[] { "MMMain", "RefIndustry", "IndustryKeyword", (UpgradeDriver)new UpgradeRefIndustry().Driver },
+            new object[] { "MMMain", "RefPreferenceSubject", "ShortName", (UpgradeDriver)new UpgradeRefPreferenceSubject().Driver },
+            new object[] { "MMMain", "RefPreferences", "Value", (UpgradeDriver)new UpgradeRefPreferences().Driver }
+        };
+
+        [Theory]
+        [MemberData(nameof(RowsWithNullText))]
+        public void UpgradeStoresNullTextOfAServiceRowAsNull(string databaseName, string table, string column, UpgradeDriver driver)
+        {
+            string message;
+            Assert.True(new DbLookupDatabaseFunctions().CreateDatabase(databaseName, out message), message);
+            var request = new WebServiceDatabaseRequestModel { DatabaseName = databaseName };
+            var reply = new WebServiceDatabaseReturnModel();
+            Assert.True(new WebCall().DatabaseService("Database", request, ref reply, out message), message);
+            request.TableId = reply.TableIdList[reply.TableNameList.IndexOf(table)];
+            Assert.True(new WebCall().DatabaseService("Table", request, ref reply, out message), message);
+            // the service's table, with the column nullable
+            Query(Regex.Replace(reply.TableScript, @"(\[" + column + @"\] NVARCHAR\(\d+\)) NOT NULL", "$1 NULL"));
+
+            string json = "";
+            Assert.True(new WebCall().UpgradeService(table, ref json, out message), message);
+            JObject rows = JObject.Parse(json);
+            rows["RowsList"]![0]![column] = null;
+
+            Assert.True(driver(databaseName, rows.ToString(), out message), message);
+            Assert.Equal(new[] { "1" }, Query($"SELECT COUNT(1) FROM [{databaseName}].[dbo].[{table}] WHERE [{column}] IS NULL"));
         }
 
         [Fact]

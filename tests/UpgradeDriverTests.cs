@@ -6,6 +6,11 @@ using Xunit;
 namespace MMConfigurator.Tests
 {
     /// <summary>
+    /// The Driver of an Upgrade* routine, as UpgradeTableFunctions calls it.
+    /// </summary>
+    public delegate bool UpgradeDriver(string databaseName, string webResponse, out string message);
+
+    /// <summary>
     /// Paths that need no server: replies the upgrade routines refuse, and a service that is not there.
     /// </summary>
     public class UpgradeDriverTests
@@ -16,6 +21,18 @@ namespace MMConfigurator.Tests
             string message;
             Assert.False(new UpgradeRefTopic().Driver("MMMain", "<html>", out message));
             Assert.NotEqual("", message);
+        }
+
+        [Fact]
+        public void DriverRefusesReplyThatHoldsNoModel()
+        {
+            foreach (UpgradeDriver driver in new UpgradeDriver[] { new UpgradeRefIndustry().Driver, new UpgradeRefIndustryArea().Driver,
+                new UpgradeRefTopic().Driver, new UpgradeRefPreferenceDataType().Driver })
+            {
+                string message;
+                Assert.False(driver("MMMain", "null", out message));
+                Assert.NotEqual("", message);
+            }
         }
 
         [Theory]

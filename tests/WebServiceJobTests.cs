@@ -44,6 +44,21 @@ namespace MMConfigurator.Tests
         }
 
         [Fact]
+        public void RequestValuesWithReservedUrlCharactersReachTheServiceIntact()
+        {
+            var installation = new WebServiceInstallationReturnModel();
+            var database = new WebServiceDatabaseReturnModel();
+            string message;
+
+            Assert.False(new WebCall().InstallationService(new WebServiceInstallationRequestModel { ApplicationKeyword = "mm&auto#1+2%20" },
+                ref installation, out message));
+            Assert.Equal("Application 'mm&auto#1+2%20' has no installation profile", message);
+            Assert.False(new WebCall().DatabaseService("Database", new WebServiceDatabaseRequestModel { DatabaseName = "MM&Main#1+2%20" },
+                ref database, out message));
+            Assert.Equal("Database 'MM&Main#1+2%20' is not known", message);
+        }
+
+        [Fact]
         public void InstallationProfileOfAutomationNamesBothDatabases()
         {
             var model = new WebServiceInstallationRequestModel { ApplicationKeyword = "mmautomation" };
