@@ -57,8 +57,8 @@ namespace ObbeVel
 
             // show messages
 
-            this.labelLegal1.Content = $"{Constants.copyright}  -  All Rights Reserved";
-            this.labelLegal2.Content = "'DalraDor', 'DalraDor Installer' and 'DalraDor Configurator' are trademarks of DalraDor LLC";
+            this.labelLegal1.Content = $"{Constants.copyright}  -  {Constants.rights}";
+            this.labelLegal2.Content = Constants.trademark;
 
             // initialize 
 
@@ -82,7 +82,7 @@ namespace ObbeVel
             // set up the connection
 
             var appReturn = new StartupApplicationSimpleDriver().LetsGo(
-                this, "mmsupport", "MMConfigurator",
+                this, Constants.applicationKeyword, Constants.executableKeyword,
                 Constants.applicationName, Constants.executableName, false);
             if (!appReturn.ReturnStatus)
             {
@@ -303,7 +303,7 @@ namespace ObbeVel
 
             foreach (var item in Variables.installationProfile.Install)
             {
-                if (item.Keyword == "database")
+                if (item.Keyword == Constants.profileDatabaseKeyword)
                 {
                     CreateBuildDatabaseTables(item);
                 }
@@ -353,8 +353,7 @@ namespace ObbeVel
             // sets exit code 9, the same code AddErrorToLog uses when backout was chosen.
             if (!this.isClosing)
             {
-                if (!MMLibM.MessageBox.Show(this, "Abort Installation?",
-                        "The installation is incomplete. Are you sure you want to interrupt it and end?", true))
+                if (!MMLibM.MessageBox.Show(this, Constants.abortTitle, Constants.abortMessage, true))
                 {
                     e.Cancel = true;
                     return;
@@ -513,7 +512,7 @@ namespace ObbeVel
             string msg;
             // appLook is reused by ref for all three lookups. Each ApplicationId is read right
             // after its own call, before the next lookup reuses the object.
-            if (!webCall.ApplicationLookup("generic", ref appLook, out msg))
+            if (!webCall.ApplicationLookup(Constants.genericKeyword, ref appLook, out msg))
             {
                 AddDebugToLog("ApplicationLookup", false);
                 AddErrorToLog(msg);
@@ -525,12 +524,12 @@ namespace ObbeVel
             // application when it is neither of those. installApplicationId ends up as the id
             // matching inApplicationKeyword.
             Variables.relevantApplicationId.Add(appLook.ApplicationId);
-            if (Variables.installApplicationKeyword == "generic")
+            if (Variables.installApplicationKeyword == Constants.genericKeyword)
             {
                 Variables.installApplicationId = appLook.ApplicationId;
             }
 
-            if (!webCall.ApplicationLookup("mmsupport", ref appLook, out msg))
+            if (!webCall.ApplicationLookup(Constants.supportKeyword, ref appLook, out msg))
             {
                 AddDebugToLog("ApplicationLookup", false);
                 AddErrorToLog(msg);
@@ -539,15 +538,15 @@ namespace ObbeVel
             }
 
             Variables.relevantApplicationId.Add(appLook.ApplicationId);
-            if (Variables.installApplicationKeyword == "mmsupport")
+            if (Variables.installApplicationKeyword == Constants.supportKeyword)
             {
                 Variables.installApplicationId = appLook.ApplicationId;
             }
 
             // if we're only installing generic or mmsupport, we're done: otherwise, we need to get the application wanted
 
-            if (Variables.installApplicationKeyword == "generic" ||
-                Variables.installApplicationKeyword == "mmsupport")
+            if (Variables.installApplicationKeyword == Constants.genericKeyword ||
+                Variables.installApplicationKeyword == Constants.supportKeyword)
             {
                 return;
             }
@@ -598,7 +597,7 @@ namespace ObbeVel
             // skip their work while it is false, so this step must run before them.
             foreach (var item in Variables.installationProfile.Install)
             {
-                if (item.Keyword == "database")
+                if (item.Keyword == Constants.profileDatabaseKeyword)
                 {
                     Variables.applicationUsesDatabase = true;
                     break;
@@ -651,7 +650,7 @@ namespace ObbeVel
 
             for (int i = 0; i < dbServers.Count; ++i)
             {
-                if (dbServers[i] == "SQLEXPDALRADOR1")
+                if (dbServers[i] == Constants.defaultDbInstance)
                 {
                     Variables.mmDatabaseExists = true;
                     break;
@@ -701,7 +700,7 @@ namespace ObbeVel
             // This uses SQL Server authentication against the named instance on databaseServer,
             // which is set to the machine name in ContentRendered. On a machine named WS01, Data
             // Source becomes "WS01\" followed by the instance name.
-            Variables.connectionString = "Data Source=" + Variables.databaseServer + "\\SQLEXPDALRADOR1;" + "Integrated Security=False;User id=" + Variables.databaseUserId + ";Password=" + Variables.databasePassword + ";";
+            Variables.connectionString = Constants.csDataSource + Variables.databaseServer + "\\" + Constants.defaultDbInstance + ";" + Constants.csIntegratedSecurity + Constants.csUserId + Variables.databaseUserId + ";" + Constants.csPassword + Variables.databasePassword + ";";
         }
 
         private void CustomConfiguration()
@@ -732,7 +731,7 @@ namespace ObbeVel
 
             // connect string
 
-            Variables.connectionString = "Data Source=" + Variables.databaseServer + "\\SQLEXPDALRADOR1;" + "Integrated Security=False;User id=" + Variables.databaseUserId + ";Password=" + Variables.databasePassword + ";";
+            Variables.connectionString = Constants.csDataSource + Variables.databaseServer + "\\" + Constants.defaultDbInstance + ";" + Constants.csIntegratedSecurity + Constants.csUserId + Variables.databaseUserId + ";" + Constants.csPassword + Variables.databasePassword + ";";
         }
 
         private void GetExecutables()
@@ -894,7 +893,7 @@ namespace ObbeVel
             dbServers.Sort();
             for (int i = 0; i < dbServers.Count; ++i)
             {
-                if (dbServers[i] == "SQLEXPDALRADOR1")
+                if (dbServers[i] == Constants.defaultDbInstance)
                 {
                     Variables.mmDatabaseExists = true;
                     break;
@@ -956,23 +955,23 @@ namespace ObbeVel
             // with an empty application keyword.
             switch (databaseName)
             {
-                case "MMMain":
+                case Constants.defaultDbMain:
                     // exists holds the state before CreateDatabase, so these flags mean "existed
                     // before this run", not "exists now".
                     Variables.mmMainExists = exists;
-                    application = "generic";
+                    application = Constants.genericKeyword;
                     break;
-                case "MMAutomation":
+                case Constants.defaultDbAutomation:
                     Variables.mmAutomation = exists;
-                    application = "mmautomation";
+                    application = Constants.automationKeyword;
                     break;
-                case "P2PClient":
+                case Constants.defaultDbP2PClient:
                     Variables.p2pClient = exists;
-                    application = "p2pintegration";
+                    application = Constants.p2pIntegrationKeyword;
                     break;
-                case "P2PIntegration":
+                case Constants.defaultDbP2PIntegration:
                     Variables.p2pIntegration = exists;
-                    application = "p2pintegration";
+                    application = Constants.p2pIntegrationKeyword;
                     break;
             }
 
@@ -1051,7 +1050,7 @@ namespace ObbeVel
             bool exists;
             // The user is only created when missing. An existing user is left as it is, and its
             // password is not changed.
-            if (!user.CheckUser("dalrador1", out exists, out msg))
+            if (!user.CheckUser(Constants.primaryUserId, out exists, out msg))
             {
                 Variables.configurationFailed = true;
                 this.AddToLog("Database user upgrade failed", true);
@@ -1060,7 +1059,7 @@ namespace ObbeVel
             if (!exists)
             {
                 // the setting MM_PRIMARY_PASSWORD, else the default
-                if (!user.CreateUser("dalrador1", Environment.GetEnvironmentVariable("MM_PRIMARY_PASSWORD") ?? "USER_PASSWORD_PLACEHOLDER", out msg))
+                if (!user.CreateUser(Constants.primaryUserId, Environment.GetEnvironmentVariable("MM_PRIMARY_PASSWORD") ?? "USER_PASSWORD_PLACEHOLDER", out msg))
                 {
                     Variables.configurationFailed = true;
                     this.AddToLog("Database user upgrade failed", true);
@@ -1217,7 +1216,7 @@ namespace ObbeVel
 
             // notification of error
 
-            AddToLog("* * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * *", true);
+            AddToLog(Constants.exceptionLine, true);
             AddToLog(error, true);
 
             if (Variables.configurationFailed)
@@ -1234,7 +1233,7 @@ namespace ObbeVel
             }
 
             AddToLog("*** Fatal Error ***", true);
-            AddToLog("* * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * *", true);
+            AddToLog(Constants.exceptionLine, true);
 
             // set flags
 

@@ -87,10 +87,6 @@ namespace ObbeVel
         //profile strings... these can be changed to check for different strings one or more
         public const string profileDatabaseKeyword = "database";
 
-        /// <summary>
-        /// The same text is passed literally to the abort confirmation in TryAgainDialog, so
-        /// editing these does not change that dialog.
-        /// </summary>
         public const string abortTitle = "Abort Installation?";
         public const string abortMessage = "The installation is incomplete. Are you sure you want to interrupt it and end?";
         public const string exceptionLine = "* * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * *";

@@ -31,7 +31,7 @@ namespace ObbeVel
         {
             // Declining the confirmation returns here with the dialog still open, so the user can
             // still choose Retry.
-            if (!MMLibM.MessageBox.Show(this, "Abort Installation?", "The installation is incomplete. Are you sure you want to interrupt it and end?", true))
+            if (!MMLibM.MessageBox.Show(this, Constants.abortTitle, Constants.abortMessage, true))
             {
                 return;
             }
