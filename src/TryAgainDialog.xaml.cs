@@ -43,7 +43,7 @@ namespace ObbeVel
             return;
         }
 
-        private void ButtoRetry_Click(object sender, RoutedEventArgs e)
+        private void ButtonRetry_Click(object sender, RoutedEventArgs e)
         {
             Close();
             return;
