@@ -293,12 +293,6 @@ namespace ObbeVel
                 return;
             }
 
-            if (Variables.configurationFailed ||
-                Variables.configurationAborted)
-            {
-                return;
-            }
-
             // create and build database tables and records
 
             foreach (var item in Variables.installationProfile.Install)
@@ -410,27 +404,24 @@ namespace ObbeVel
                 // it is referenced later
 
                 string admindir;
-                string? afterPath;
                 bool isProgramFiles = false;
 
-                afterPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
-
-                admindir = Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles)!; ;
+                admindir = Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
                 // This is an ordinal, case-sensitive prefix test against each Program Files root.
                 // For example, "C:\Program Files\App" is longer than "C:\Program Files" and starts
                 // with it, so isProgramFiles becomes true.
-                if (afterPath.Length > admindir.Length)
+                if (location.Length > admindir.Length)
                 {
-                    if (afterPath.Substring(0, admindir.Length) == admindir)
+                    if (location.Substring(0, admindir.Length) == admindir)
                     {
                         isProgramFiles = true;
                     }
                 }
 
-                admindir = Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86)!;
-                if (afterPath.Length > admindir.Length)
+                admindir = Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86);
+                if (location.Length > admindir.Length)
                 {
-                    if (afterPath.Substring(0, admindir.Length) == admindir)
+                    if (location.Substring(0, admindir.Length) == admindir)
                     {
                         isProgramFiles = true;
                     }
@@ -445,7 +436,7 @@ namespace ObbeVel
                 }
                 else
                 {
-                    dir = afterPath + @"\Location";
+                    dir = location + @"\Location";
                 }
 
                 if (!Directory.Exists(dir))
@@ -485,7 +476,7 @@ namespace ObbeVel
             }
             else
             {
-                labelLicensee.Content = $"{MMLibM.Variables.licenseeShortName}";
+                labelLicensee.Content = MMLibM.Variables.licenseeShortName;
             }
 
             AddToLog($"Company: {MMLibM.Variables.licenseeShortName}", true);
@@ -628,7 +619,7 @@ namespace ObbeVel
                 return;
             }
 
-            this.AddToLog($"Custom configuration: {Variables.customConfiguration.ToString()}", true);
+            this.AddToLog($"Custom configuration: {Variables.customConfiguration}", true);
         }
 
         private void DefaultConfiguration()
@@ -809,7 +800,7 @@ namespace ObbeVel
                 }
             }
 
-            AddToLog($"SQL Server database instances found: {dbServers.Count.ToString()} with laps time {(endTime - startTime).ToString()}", true);
+            AddToLog($"SQL Server database instances found: {dbServers.Count} with laps time {endTime - startTime}", true);
 
             AddToLog("Instances found: ", false);
             for (int i = 0; i < dbServers.Count; ++i)
