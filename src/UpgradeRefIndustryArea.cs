@@ -166,7 +166,7 @@ namespace ObbeVel
                         SqlDataReader dr = cmd.ExecuteReader();
                         while (dr.Read())
                         {
-                            int x = dr.GetInt32(0);
+                            int recsTotal = dr.GetInt32(0);
                         }
                         dr.Close();
                     }

@@ -145,7 +145,7 @@ namespace ObbeVel
                     SqlDataReader dr1 = cmd.ExecuteReader();
                     while (dr1.Read())
                     {
-                        int x = dr1.GetInt32(0);
+                        int recsTotal = dr1.GetInt32(0);
                     }
                     dr1.Close();
 
