@@ -27,7 +27,6 @@ namespace ObbeVel
 
                 // These Ref tables are skipped even though they match the Ref prefix rule below.
                 if (tableNameList[i] == "RefCountry" ||
-                    tableNameList[i] == "RefCountry" ||
                     tableNameList[i] == "RefDatabaseType" ||
                     tableNameList[i] == "RefDataType" ||
                     tableNameList[i] == "RefFileSubType" ||
