@@ -25,7 +25,7 @@ namespace ObbeVel
             message = "";
             string inPacket;
             string returnPacket;
-            bool boolReturn = false;
+            bool errorInd = false;
 
             try
             {
@@ -35,10 +35,10 @@ namespace ObbeVel
                 // or '+' in model values reach the server as they are; large models can still
                 // exceed URL length limits.
                 client.endPoint = endPoint + "/Database/" + function + "?Json=" + Uri.EscapeDataString(inPacket);
-                returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
-                // boolReturn true means the client reported an error. An empty body is treated as
-                // a failure as well, because deserializing it would give no model to check.
-                if (boolReturn || returnPacket == "")
+                returnPacket = client.GetRequest("", "", ref errorInd, ref message);
+                // An empty body is treated as a failure as well as a reported error, because
+                // deserializing it would give no model to check.
+                if (errorInd || returnPacket == "")
                 {
                     // Keeps any message the client set, and only falls back to the generic text
                     // when it left none.
@@ -79,14 +79,14 @@ namespace ObbeVel
         internal bool UpgradeService(string function, ref string response, out string message)
         {
             message = "";
-            bool boolReturn = false;
+            bool errorInd = false;
 
             try
             {
                 WebServiceRestClient client = new WebServiceRestClient();
                 client.endPoint = endPoint + "/UpgradeTable/" + function;
-                response = client.GetRequest("", "", ref boolReturn, ref message);
-                if (boolReturn || response == "")
+                response = client.GetRequest("", "", ref errorInd, ref message);
+                if (errorInd || response == "")
                 {
                     if (message == "")
                     {
@@ -110,7 +110,7 @@ namespace ObbeVel
             message = "";
             string inPacket;
             string returnPacket;
-            bool boolReturn = false;
+            bool errorInd = false;
 
             try
             {
@@ -119,8 +119,8 @@ namespace ObbeVel
                 // Same query-string JSON form as DatabaseService, with the same escaping and
                 // length limits.
                 client.endPoint = endPoint + "/Installation?Json=" + Uri.EscapeDataString(inPacket);
-                returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
-                if (boolReturn || returnPacket == "")
+                returnPacket = client.GetRequest("", "", ref errorInd, ref message);
+                if (errorInd || returnPacket == "")
                 {
                     if (message == "")
                     {
@@ -152,7 +152,7 @@ namespace ObbeVel
         internal bool ApplicationLookup(string applicationKeyword, ref ApplicationLookupModel outModel, out string message)
         {
             ApplicationLookupModel inModel = new ApplicationLookupModel();
-            bool boolReturn = false;
+            bool errorInd = false;
             message = "";
 
             try
@@ -163,8 +163,8 @@ namespace ObbeVel
                 string inPacket = JsonConvert.SerializeObject(inModel);
                 WebServiceRestClient client = new WebServiceRestClient();
                 client.endPoint = endPoint + "/ApplicationLookup?Json=" + Uri.EscapeDataString(inPacket);
-                string returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
-                if (boolReturn || returnPacket == "")
+                string returnPacket = client.GetRequest("", "", ref errorInd, ref message);
+                if (errorInd || returnPacket == "")
                 {
                     if (message == "")
                     {
@@ -198,7 +198,7 @@ namespace ObbeVel
             message = "";
             string inPacket;
             string returnPacket;
-            bool boolReturn = false;
+            bool errorInd = false;
 
             try
             {
@@ -207,8 +207,8 @@ namespace ObbeVel
                 // Unlike the other routes, this one has a slash before the query string; the
                 // server route must accept that form.
                 client.endPoint = endPoint + "/StartBuild/?Json=" + Uri.EscapeDataString(inPacket);
-                returnPacket = client.GetRequest("", "", ref boolReturn, ref message);
-                if (boolReturn || returnPacket == "")
+                returnPacket = client.GetRequest("", "", ref errorInd, ref message);
+                if (errorInd || returnPacket == "")
                 {
                     if (message == "")
                     {
